@@ -59,6 +59,7 @@ private bool _isConnected = false;
                 // A missing key gives null. The baud rate then fails TryParse in OpenComm,
                 // DoSerial becomes 0 and forces TCP, and both flags become false. A non-numeric
                 // DoSerial throws here and leaves the two flags below at their previous values.
+                strlIp = System.Configuration.ConfigurationManager.AppSettings["DoIp"] ?? strlIp;
                 baudRate = System.Configuration.ConfigurationManager.AppSettings["DoBaud"];
                 sCommNum = Convert.ToInt16(System.Configuration.ConfigurationManager.AppSettings["DoSerial"]);
                 NetOrCom = (System.Configuration.ConfigurationManager.AppSettings["NetOrCom"] == "Com");
@@ -207,7 +208,7 @@ private bool _isConnected = false;
         /// </summary>
         private void Send(byte[] buff)
         {
-            if (NetOrCom)
+            if (sCommNum != 0 && NetOrCom)
             {
                 if (serialport.IsOpen)
                 {
