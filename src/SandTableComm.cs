@@ -30,10 +30,10 @@ private bool _isConnected = false;
         private int sCommNum = 3;
         private string baudRate = "9600";
         /// <summary>
-        /// One 32-character row of '0'/'1' per address 0–9. Channel n sits at index 32 - n, so
+        /// One 32-character row of '0'/'1' per address 0–40. Channel n sits at index 32 - n, so
         /// channel 1 is the last character and channel 32 the first.
         /// </summary>
-        private string[] mystate = new string[10];
+        private string[] mystate = new string[41];
         private SerialPort serialport = new SerialPort();
 
         // —— 构造 —— 
@@ -41,7 +41,7 @@ private bool _isConnected = false;
         public event Action<int, int, bool> ExternalToggle;   // (address, channel, isOn)
         public SandTableComm()
         {
-            for (int i = 0; i < 10; i++)
+            for (int i = 0; i < mystate.Length; i++)
                 mystate[i] = "00000000000000000000000000000000";
         }
 
@@ -95,7 +95,7 @@ private bool _isConnected = false;
         public void To0(bool t)
         {
             string v = t ? "11111111111111111111111111111111" : "00000000000000000000000000000000";
-            for (int i = 0; i < 10; i++)
+            for (int i = 0; i < mystate.Length; i++)
                 mystate[i] = v;
         }
 
@@ -289,11 +289,14 @@ private bool _isConnected = false;
             try
             {
                 byte[] buf = new byte[8];
-                // Takes the first 8 bytes and discards the rest of the input, so at most one frame
-                // is handled per event.
-                serialport.Read(buf, 0, 8);
-                serialport.DiscardInBuffer();
-                RevToDo( BitConverter.ToString(buf).Replace("-", ""));
+                // Handles every whole frame that has arrived. A partial frame stays in the buffer
+                // until the event for its remaining bytes.
+                while (serialport.BytesToRead >= 8)
+                {
+                    for (int n = 0; n < 8; )
+                        n += serialport.Read(buf, n, 8 - n);
+                    RevToDo( BitConverter.ToString(buf).Replace("-", ""));
+                }
             }
             catch { }
         }
@@ -314,6 +317,7 @@ _isConnected = true;
             }
             catch (Exception ex)
             {
+                _client?.Close();
                 Log($"连接失败:{strlIp}/{centerServicePort}/{ex.Message}");
             }
         }
@@ -350,7 +354,10 @@ _isConnected = true;
                     // The loop also ends when Disconnect on another thread closes or nulls the
                     // stream, because Read then throws.
                     int n = _stream.Read(buf, 0, 8);
-                    if (n == 0) break; // 服务器断开
+                    // A frame can arrive in pieces, so reading goes on until all 8 bytes are in.
+                    for (int r = n; r > 0 && n < 8; n += r)
+                        r = _stream.Read(buf, n, 8 - n);
+                    if (n < 8) break; // 服务器断开
                     // 处理收到的数据
                     RevToDo(BitConverter.ToString(buf).Replace("-", ""));
                 }
@@ -486,8 +493,8 @@ _isConnected = true;
 
         private void ChangState(string chang, int addr, int num)
         {
-            // Only addresses 0–9 have rows. Any other address is ignored without error.
-            if (addr < 0 || addr >= 10) return;
+            // Only addresses 0–40 have rows. Any other address is ignored without error.
+            if (addr < 0 || addr >= mystate.Length) return;
 
             string row = mystate[addr];
             // Example: num 1 gives pos 31 and num 32 gives pos 0. A num of 0 or above 32 falls

@@ -62,6 +62,10 @@ namespace TelvaRex
                 c.Send("3702300000000300");
                 Assert.Equal("550212000000036C", c.ReadFrame());
                 c.WaitLog("IO激活开灯：2,3");
+                c.Send("370C300000000300");
+                Assert.Equal("550C120000000376", c.ReadFrame());
+                c.Send("370C300000000300");
+                Assert.Equal("550C110000000375", c.ReadFrame());
             }
         }
 
