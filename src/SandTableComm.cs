@@ -85,7 +85,7 @@ private bool _isConnected = false;
             else
             {
                 Log("非COM口，联接: " + strlIp);
-                Tcpint();
+                TcpInit();
             }
         }
 
@@ -265,8 +265,8 @@ private bool _isConnected = false;
                 {
                     // Removing the handler before adding it keeps a single handler when the port
                     // is reopened.
-                    serialport.DataReceived -= ReciveData;
-                    serialport.DataReceived += ReciveData;
+                    serialport.DataReceived -= ReceiveData;
+                    serialport.DataReceived += ReceiveData;
                 }
 
                 Log("打开串口！COM" + sCommNum);
@@ -283,7 +283,7 @@ private bool _isConnected = false;
         /// <summary>
         /// 串口接收处理
         /// </summary>
-        private void ReciveData(object sender, SerialDataReceivedEventArgs e)
+        private void ReceiveData(object sender, SerialDataReceivedEventArgs e)
         {
             if (!CommRev) return;
             try
@@ -301,7 +301,7 @@ private bool _isConnected = false;
             catch { }
         }
 
-        private void Tcpint()
+        private void TcpInit()
         {
             try
             {
