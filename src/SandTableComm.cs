@@ -239,7 +239,7 @@ private bool _isConnected = false;
             // Example: OpenOneLight(3, 5) sums 0x55+0x03+0x12+0x05 = 111, so byte 7 is 0x6F.
             // BroadOpen sums 1369 = 0x559, giving 0x59.
             for (int i = 0; i < by.Length - 1; i++)
-                code += Convert.ToInt32(by[i]);
+                code += by[i];
 
             return BitConverter.GetBytes(code)[0];
         }
