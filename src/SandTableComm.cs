@@ -406,15 +406,15 @@ _isConnected = true;
         {
             // Rounds up. A 16-character hex string gives 8 pairs, and an odd length leaves a
             // one-character last piece.
-            int num = (str.Length + splitSize - 1) / splitSize;
-            string[] array = new string[num];
-            for (int i = 0; i < num; i++)
+            int count = (str.Length + splitSize - 1) / splitSize;
+            string[] pieces = new string[count];
+            for (int i = 0; i < count; i++)
             {
                 int startIndex = i * splitSize;
                 int length = Math.Min(splitSize, str.Length - startIndex);
-                array[i] = str.Substring(startIndex, length);
+                pieces[i] = str.Substring(startIndex, length);
             }
-            return array;
+            return pieces;
         }
 
         private void RevToDo(string hexString)
